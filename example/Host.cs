@@ -14,6 +14,7 @@ public sealed class Host
     public static readonly int PortalPrefab = "portal_wood".GetStableHashCode();
 
     public GameObject Root { get; private set; }
+    public GameObject Game { get; private set; }
     public ZNet Net { get; private set; }
 
     /// <summary>The plugin first, as BepInEx does: every BaseUnityPlugin of the assembly is added, which calls Awake.</summary>
@@ -26,12 +27,14 @@ public sealed class Host
             host.Root.AddComponent(type);
         }
 
-        var game = new GameObject("_GameMain");
+        GameObject game = host.Game = new GameObject("_GameMain");
         game.AddComponent<Game>();
         new ZNetScene().AddPrefab(new GameObject("portal_wood", typeof(TeleportWorld)));
         game.AddComponent<Minimap>();
-        new GameObject("TextInput", typeof(RectTransform)).AddComponent<TextInput>();
-        ((RectTransform)TextInput.instance.transform).sizeDelta = new Vector2(1920f, 1080f);
+        var ui = new GameObject("TextInput", typeof(RectTransform));
+        ui.transform.SetParent(game.transform, false);
+        ((RectTransform)ui.transform).sizeDelta = new Vector2(1920f, 1080f);
+        ui.AddComponent<TextInput>();
         game.AddComponent<InventoryGui>();
         game.AddComponent<MessageHud>();
 
@@ -70,6 +73,7 @@ public sealed class Host
     public void Stop()
     {
         UnityEngine.Object.Destroy(Net.gameObject);
+        UnityEngine.Object.Destroy(Game);
         UnityEngine.Object.Destroy(Root);
     }
 }
