@@ -25,7 +25,7 @@ public class JobTests : TestWorld
 
         Host.Stop();
         Host = null;
-        Assert.Empty(Harmony.GetPatchInfo(updatePins)?.Owners ?? new System.Collections.ObjectModel.ReadOnlyCollection<string>(new string[0]));
+        Assert.False(Harmony.HasAnyPatches("jalvator.portalpins"));
     }
 
     [Fact]

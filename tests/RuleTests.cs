@@ -88,7 +88,7 @@ public class RuleTests : TestWorld
     {
         Start();
         ZDO home = Host.AddPortal("Home", 0f, 0f);
-        home.Set("jalvator.portalpins.hidden".GetStableHashCode(), true);
+        HiddenPortals.Set(home.m_uid, true);
         Host.Run(2.1f);
         Assert.False(HiddenPortals.IsHidden(home));
         Assert.Equal(new[] { "*Home" }, PinNames());
@@ -102,7 +102,7 @@ public class RuleTests : TestWorld
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         File.WriteAllText(file, "");
         ZDO home = Host.AddPortal("Home", 0f, 0f);
-        home.Set("jalvator.portalpins.hidden".GetStableHashCode(), true);
+        HiddenPortals.Set(home.m_uid, true);
         Host.Run(2.1f);
         Assert.Empty(PinNames());
         Assert.Equal($"{home.m_uid.UserID}:{home.m_uid.ID}\n", File.ReadAllText(file));
