@@ -238,7 +238,7 @@ internal static class PortalIndex
                 if (other != null && !IsPortal(other))
                 {
                     game.SetConnection(zdo, ZDOID.None, false);
-                    NoteDirty(zdo.GetSectorIndex());
+                    NoteDirty(sector);
                     odd++;
                 }
             }
