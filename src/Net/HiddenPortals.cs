@@ -80,7 +80,7 @@ internal static class HiddenPortals
         _worldKey = key;
         try
         {
-            _file = Net.WorldFiles.BasePath(world) + FileSuffix;
+            _file = WorldFiles.BasePath(world) + FileSuffix;
             // A missing file sets _showAll, so the first scan clears the flags instead of keeping
             // them.
             _showAll = !File.Exists(_file);
