@@ -258,7 +258,7 @@ internal static class PortalIndex
         int repaired = stale + tidied + moved + odd;
         // Any change sets DirtyPortalObjects so the game treats the index as changed, and sets
         // _changed for the load postfix.
-        if (stale + tidied + moved + odd > 0)
+        if (repaired > 0)
         {
             zdoMan.DirtyPortalObjects = true;
             _changed = true;
