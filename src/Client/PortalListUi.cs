@@ -10,8 +10,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using BepInEx.Logging;
 using HarmonyLib;
 using Jotunn.Managers;
 using TMPro;
@@ -277,8 +275,7 @@ namespace JALVATOR.PortalPins.Client
                 if (rect.parent != _panel || !Mathf.Approximately(rect.anchorMin.y, 0.5f)) continue;
                 // A button already moved in the loop above already has its true original recorded;
                 // recording it again would store the shifted position instead.
-                int mi = Moved.IndexOf(rect);
-                if (mi < 0)
+                if (!Moved.Contains(rect))
                 {
                     Moved.Add(rect);
                     MovedFrom.Add(rect.anchoredPosition);
@@ -742,8 +739,6 @@ namespace JALVATOR.PortalPins.Client
                 tip.m_text = Texts.ShowOnMapText;
             }
 
-            // Captured for the click delegate.
-            PortalRecord target = portal;
             send.onClick.AddListener(delegate
             {
                 // The tag window leaves before the map opens, and is reopened with the name
@@ -753,7 +748,7 @@ namespace JALVATOR.PortalPins.Client
                     ? TextInput.instance.m_inputField.text
                     : null;
                 if (TextInput.instance != null) TextInput.instance.Hide();
-                PortalPinLayer.ShowOnMap(target);
+                PortalPinLayer.ShowOnMap(portal);
             });
         }
 
