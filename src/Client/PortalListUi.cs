@@ -73,7 +73,7 @@ namespace JALVATOR.PortalPins.Client
         /// <summary>
         /// The portal the panel is showing; a map button click copies it into _reopenFor.
         /// </summary>
-        private static TeleportWorld _sign;
+        private static TeleportWorld _portal;
         private static TeleportWorld _reopenFor;   // the portal whose tag window was hidden for the map
         private static string _reopenText;         // what was typed in it when that happened
         /// <summary>
@@ -151,7 +151,7 @@ namespace JALVATOR.PortalPins.Client
                     // Set before Build, because Sorted inside Build reads it to put this portal
                     // first.
                     _editing = view != null && view.IsValid() ? view.GetZDO().m_uid : ZDOID.None;
-                    _sign = portal;
+                    _portal = portal;
                     Build(__instance);
                 }
                 catch (Exception ex)
@@ -189,17 +189,17 @@ namespace JALVATOR.PortalPins.Client
             {
                 if (mode == Minimap.MapMode.Large || _reopenFor == null) return;
 
-                TeleportWorld sign = _reopenFor;
+                TeleportWorld portal = _reopenFor;
                 string typed = _reopenText;
                 _reopenFor = null;
                 _reopenText = null;
                 try
                 {
-                    ZNetView view = sign.m_nview;
+                    ZNetView view = portal.m_nview;
                     if (TextInput.instance == null || view == null || !view.IsValid()) return;
                     // This request runs the Requested postfix, which closes and rebuilds the list
                     // for this portal.
-                    TextInput.instance.RequestText(sign, "$piece_portal_tag", 10);
+                    TextInput.instance.RequestText(portal, "$piece_portal_tag", 10);
                     // The saved text is written after the request so it replaces whatever the
                     // request put in the field; the change also reaches the newly added filter
                     // listener, so the list is filtered by it.
@@ -422,12 +422,12 @@ namespace JALVATOR.PortalPins.Client
                 // Close clears these fields, so they are saved first and put back before Build.
                 TextInput input = _input;
                 ZDOID editing = _editing;
-                TeleportWorld sign = _sign;
+                TeleportWorld portal = _portal;
                 // Close also restores the panel, so Build measures and enlarges it from its
                 // original state, with no growth stacked on top.
                 Close();
                 _editing = editing;
-                _sign = sign;
+                _portal = portal;
                 Build(input);
             }
             catch (Exception ex)
@@ -743,7 +743,7 @@ namespace JALVATOR.PortalPins.Client
             {
                 // The tag window leaves before the map opens, and is reopened with the name
                 // that was in it once the map closes (MapClosed).
-                _reopenFor = _sign;
+                _reopenFor = _portal;
                 _reopenText = TextInput.instance != null && TextInput.instance.m_inputField != null
                     ? TextInput.instance.m_inputField.text
                     : null;
@@ -835,7 +835,7 @@ namespace JALVATOR.PortalPins.Client
             _message = null;
             _input = null;
             _filter = null;
-            _sign = null;
+            _portal = null;
             // _reopenFor and _reopenText are kept, so the map can still reopen the panel after
             // this close.
             _all = new List<PortalRecord>();
